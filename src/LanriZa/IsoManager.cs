@@ -113,7 +113,7 @@ namespace LanriZa
 				this.columnHeaderSize,
 				this.columnHeaderStatus});
 			this.listView.FullRowSelect = true;
-			this.listView.HeaderStyle = System.Windows.Forms.ColumnHeaderStyle.Nonclickable;
+			this.listView.HeaderStyle = System.Windows.Forms.ColumnHeaderStyle.Clickable;
 			resources.ApplyResources(this.listView, "listView");
 			this.listView.Name = "listView";
 			this.listView.SmallImageList = this.imageList1;
@@ -870,12 +870,12 @@ namespace LanriZa
 		#region utility functions
 		private static string ExtractFolder(String fullname)
 		{
-			return fullname.Substring(0, fullname.LastIndexOf('\\') + 1);
+			return fullname.Substring(0, fullname.LastIndexOfAny(new char[] { '\\', Path.DirectorySeparatorChar }) + 1);
 		}
 
 		private static string ExtractFilename(String fullname)
 		{
-			int pos = fullname.LastIndexOf('\\');
+			int pos = fullname.LastIndexOfAny(new char[] { '\\', Path.DirectorySeparatorChar });
 			return fullname.Substring(pos + 1, fullname.Length - (pos + 1));
 		}
 
