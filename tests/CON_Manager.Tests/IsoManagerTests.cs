@@ -17,6 +17,7 @@ namespace CON_Manager.Tests
 		public void Dispose()
 		{
 			this.main.Dispose();
+			if (Directory.Exists(Ui.Root)) Directory.Delete(Ui.Root, true);
 		}
 
 		private static ListView List(IsoManager iso)

@@ -18,9 +18,17 @@ namespace CON_Manager.Tests
 		public static readonly byte[] Wmv = Enumerable.Range(0, 3000).Select(i => (byte)(i * 3 % 253 + 1)).ToArray();
 		public static readonly byte[] Txt = Encoding.ASCII.GetBytes("hello\n");
 
+		// Mono's file dialogs start in the folder they used last, else on the Desktop, and warn where neither is.
+		static Ui()
+		{
+			Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
+		}
+
+		public static readonly string Root = Path.Combine(Path.GetTempPath(), "con_manager_tests");
+
 		public static string NewFolder()
 		{
-			string folder = Path.Combine(Path.GetTempPath(), "con_manager_tests", Guid.NewGuid().ToString("N"));
+			string folder = Path.Combine(Root, Guid.NewGuid().ToString("N"));
 			Directory.CreateDirectory(folder);
 			return folder;
 		}
