@@ -395,7 +395,7 @@ namespace LanriZa
 
 		private bool isFolder(ListViewItem listViewItem)
 		{
-			if (this.HexToInt(listViewItem.SubItems[this.columnHeaderAttrb.Index].Text) == 0x10)
+			if ((this.HexToInt(listViewItem.SubItems[this.columnHeaderAttrb.Index].Text) & 0x10) == 0x10)
 			{
 				return true;
 			}
@@ -487,7 +487,7 @@ namespace LanriZa
 
 			String nodename = ExtractFilename(FileName);
 			// Name without extention
-			nodename = nodename.Substring(0, nodename.LastIndexOf("."));
+			if (nodename.LastIndexOf(".") >= 0) nodename = nodename.Substring(0, nodename.LastIndexOf("."));
 			TreeNode tn = new TreeNode(nodename);
 			tn.ImageIndex = 0;
 			tn.SelectedImageIndex = 0;
@@ -556,7 +556,7 @@ namespace LanriZa
 						tn2.ImageIndex = 1;
 						tn2.SelectedImageIndex = 2;
 						tn2.Tag = string.Format("{0}|{1}", _sector, size);
-						tn2.ToolTipText = tn.Tag.ToString();
+						tn2.ToolTipText = tn2.Tag.ToString();
 						tn.Nodes.Add(tn2);
 
 						this.readBlock(fp, _sector + this.global_offset, tdata, (int)(size / IsoManager.BLOCK_SIZE));
@@ -654,6 +654,11 @@ namespace LanriZa
 		private void extractFile(ListViewItem listViewItem, String fullname)
 		{
 			string filename = listViewItem.Text;
+			if (!IsoManager.IsEntryName(filename))
+			{
+				MessageBox.Show("Error.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
+				return;
+			}
 			this.dirprefix = "";
 
 			string statusText;
@@ -700,6 +705,7 @@ namespace LanriZa
 			catch (IOException)
 			{
 				MessageBox.Show("Error.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
+				fp.Close(); fp.Dispose();
 				return;
 			}
 
@@ -758,6 +764,7 @@ namespace LanriZa
 			catch (IOException)
 			{
 				MessageBox.Show("Error.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
+				fp.Close(); fp.Dispose();
 				return;
 			}
 
@@ -792,6 +799,8 @@ namespace LanriZa
 			int stilltoread = (int)(size / IsoManager.BLOCK_SIZE);
 			if ((((size / IsoManager.BLOCK_SIZE) * IsoManager.BLOCK_SIZE) < size))
 				stilltoread++;
+			// An empty folder has no entries to read.
+			if (stilltoread == 0) return;
 			try
 			{
 				tdata = new byte[stilltoread * IsoManager.BLOCK_SIZE];
@@ -827,8 +836,10 @@ namespace LanriZa
 
 			if (offset_w1 > 0) this.extractFolderFiles(data, offset_w1 * 4, fp, folder);
 
-			// Then - Folder or file
-			if ((data[offset + 12] & 16) == 16)
+			// Then - Folder or file, unless its name leads out of the folder
+			if (!IsoManager.IsEntryName(this.printentry(data, offset, folder)))
+				MessageBox.Show("Error.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
+			else if ((data[offset + 12] & 16) == 16)
 			{
 				this.extractFolder(sector, size, folder + "\\" + this.printentry(data, offset, folder));
 			}
@@ -883,6 +894,12 @@ namespace LanriZa
 		{
 			int pos = fullname.LastIndexOf('.');
 			return fullname.Substring(pos + 1, fullname.Length - (pos + 1));
+		}
+
+		// An entry's name is one part of a path, never one that leads out of the folder it is extracted to.
+		private static bool IsEntryName(String name)
+		{
+			return name != ".." && name.IndexOfAny(new char[] { '\\', '/' }) < 0;
 		}
 		#endregion
 
@@ -946,11 +963,13 @@ namespace LanriZa
 			catch (IOException)
 			{
 				MessageBox.Show("Error.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
+				fp.Close();
 				return;
 			}
 			catch (UnauthorizedAccessException)
 			{
 				MessageBox.Show("Error.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
+				fp.Close();
 				return;
 			}
 
@@ -1027,6 +1046,7 @@ namespace LanriZa
 			catch (IOException)
 			{
 				MessageBox.Show("Error.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
+				fo.Close();
 				return;
 			}
 

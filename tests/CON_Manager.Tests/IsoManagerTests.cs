@@ -126,15 +126,25 @@ namespace CON_Manager.Tests
 		[Fact]
 		public void ExtractWritesAFolderOrSeveralEntriesWithTheirSubfolders()
 		{
-			IsoManager iso = Ui.Start(this.main, Ui.MakeImage(0), out _);
+			IsoManager iso = Ui.Start(this.main, Ui.MakeImage(0, (0, 0, 0x10, "empty"), (41, Ui.Txt.Length, 0x20, @"..\..\..\escaped.txt")), out _);
 			string one = Ui.NewFolder(), several = Ui.NewFolder();
 			Select(iso, "media");
-			Ui.Answer(() => Click(iso, "extractFilesToolStripMenuItem"), one);
+			var seen = Ui.Answer(() => Click(iso, "extractFilesToolStripMenuItem"), one);
 			AssertMedia(one);
+			Assert.True(Directory.Exists(Path.Combine(one, "media", "sub", "empty")));
+			Assert.False(File.Exists(Path.Combine(Ui.Root, "escaped.txt")));
+			Assert.Equal("Error.", seen.Last());
 			Select(iso, "default.xbe", "media");
 			Ui.Answer(() => Click(iso, "extractFilesToolStripMenuItem"), several);
 			AssertMedia(several);
 			Assert.Equal(Ui.Xbe, File.ReadAllBytes(Path.Combine(several, "default.xbe")));
+			TreeView tree = (TreeView)Ui.Field(iso, "treeView");
+			tree.SelectedNode = tree.Nodes[0].Nodes[0].Nodes[0];
+			string deep = Directory.CreateDirectory(Path.Combine(Ui.NewFolder(), "a", "b")).FullName;
+			Select(iso, "a.txt", @"..\..\..\escaped.txt");
+			seen = Ui.Answer(() => Click(iso, "extractFilesToolStripMenuItem"), deep);
+			Assert.False(File.Exists(Path.Combine(Ui.Root, "escaped.txt")));
+			Assert.Equal("Error.", seen.Last());
 		}
 
 		[Fact]

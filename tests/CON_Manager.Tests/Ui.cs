@@ -34,8 +34,8 @@ namespace CON_Manager.Tests
 		}
 
 		// A small XDVDFS image whose partition starts at the given sector (sparse below it):
-		// default.xbe, media\intro.wmv and media\sub\a.txt.
-		public static string MakeImage(uint offset)
+		// default.xbe, media\intro.wmv and media\sub\a.txt, then the given entries in media\sub.
+		public static string MakeImage(uint offset, params (uint sector, int size, byte attrb, string name)[] sub)
 		{
 			string path = Path.Combine(NewFolder(), "game.iso");
 			using (var fs = new FileStream(path, FileMode.Create))
@@ -44,7 +44,7 @@ namespace CON_Manager.Tests
 				Put(fs, offset + 33, Dir((34, Xbe.Length, 0x20, "default.xbe"), (37, 2048, 0x10, "media")));
 				Put(fs, offset + 34, Xbe);
 				Put(fs, offset + 37, Dir((39, Wmv.Length, 0x20, "intro.wmv"), (38, 2048, 0x10, "sub")));
-				Put(fs, offset + 38, Dir((41, Txt.Length, 0x20, "a.txt")));
+				Put(fs, offset + 38, Dir(new[] { (41u, Txt.Length, (byte)0x20, "a.txt") }.Concat(sub).ToArray()));
 				Put(fs, offset + 39, Wmv);
 				Put(fs, offset + 41, Txt);
 				fs.SetLength((offset + 42) * 2048L);
