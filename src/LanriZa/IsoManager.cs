@@ -528,12 +528,12 @@ namespace LanriZa
 			if (offset_left == 0xffffffff) 
 			{
 				MessageBox.Show("Error.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
-			};
+			}
 			uint offset_w1 = this.getword(data, offset); if (offset_w1 > 0) this.Parse(data, offset_w1 * 4, fp, dirprefix, tn, addfiles, addsub);
 
 			// Then
 			uint attrb = data[offset + 12];
-			if ((data[offset + 12] & 16) == 16)
+			if ((attrb & 0x10) == 0x10)
 			{
 				uint _sector, size;
 				_sector = this.getint(data, offset + 4);
@@ -737,8 +737,8 @@ namespace LanriZa
 		private void extractFile(uint sector, uint size, String fullname)
 		{
 			String filename = IsoManager.ExtractFilename(fullname);
-			uint blocks = size / 2048;
-			uint extrasize = size - blocks * 2048;
+			uint blocks = size / IsoManager.BLOCK_SIZE;
+			uint extrasize = size - blocks * IsoManager.BLOCK_SIZE;
 
 			try { Directory.CreateDirectory(IsoManager.ExtractFolder(fullname)); }
 			catch (IOException)
@@ -780,7 +780,7 @@ namespace LanriZa
 			if (extrasize != 0)
 			{
 				this.readBlock(fp, sector + this.global_offset + blocks, data, 1);
-				writer.Write(data, 0, Convert.ToInt16(extrasize));
+				writer.Write(data, 0, (int)extrasize);
 			}
 
 			writer.Close(); fp.Close(); fp.Dispose(); fo.Close(); fo.Dispose();
@@ -839,7 +839,7 @@ namespace LanriZa
 			// Then - Folder or file, unless its name leads out of the folder
 			if (!IsoManager.IsEntryName(this.printentry(data, offset, folder)))
 				MessageBox.Show("Error.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
-			else if ((data[offset + 12] & 16) == 16)
+			else if ((attrb & 0x10) == 0x10)
 			{
 				this.extractFolder(sector, size, folder + "\\" + this.printentry(data, offset, folder));
 			}
