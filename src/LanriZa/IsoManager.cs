@@ -524,8 +524,8 @@ namespace LanriZa
 			}
 
 			// First
-			uint offset_left = this.getint(data, offset + 4);
-			if (offset_left == 0xffffffff) 
+			uint sector = this.getint(data, offset + 4);
+			if (sector == 0xffffffff) 
 			{
 				MessageBox.Show("Error.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
 			}
@@ -535,10 +535,8 @@ namespace LanriZa
 			uint attrb = data[offset + 12];
 			if ((attrb & 0x10) == 0x10)
 			{
-				uint _sector, size;
-				_sector = this.getint(data, offset + 4);
-				size = this.getint(data, offset + 8);
-				if (_sector > 0 && size > 0)
+				uint size = this.getint(data, offset + 8);
+				if (sector > 0 && size > 0)
 				{
 					if (size != size / BLOCK_SIZE * BLOCK_SIZE) 
 						size = size / BLOCK_SIZE * BLOCK_SIZE + BLOCK_SIZE;
@@ -552,14 +550,13 @@ namespace LanriZa
 					if (addsub)
 					{
 						TreeNode tn2 = new TreeNode(this.printentry(data, offset, dirprefix));
-						tn2.Tag = _sector;
 						tn2.ImageIndex = 1;
 						tn2.SelectedImageIndex = 2;
-						tn2.Tag = string.Format("{0}|{1}", _sector, size);
+						tn2.Tag = string.Format("{0}|{1}", sector, size);
 						tn2.ToolTipText = tn2.Tag.ToString();
 						tn.Nodes.Add(tn2);
 
-						this.readBlock(fp, _sector + this.global_offset, tdata, (int)(size / IsoManager.BLOCK_SIZE));
+						this.readBlock(fp, sector + this.global_offset, tdata, (int)(size / IsoManager.BLOCK_SIZE));
 						this.Parse(tdata, 0, fp, totname, tn2, false, addsub);
 					}
 				}
@@ -663,7 +660,7 @@ namespace LanriZa
 
 			string statusText;
 			uint attrb = this.HexToUInt(listViewItem.SubItems[this.columnHeaderAttrb.Index].Text);
-			uint _sector = Convert.ToUInt32(listViewItem.SubItems[this.columnHeaderSector.Index].Text);
+			uint sector = Convert.ToUInt32(listViewItem.SubItems[this.columnHeaderSector.Index].Text);
 			uint size = Convert.ToUInt32(listViewItem.SubItems[this.columnHeaderSize.Index].Text);
 			uint blocks, extrasize;
 
@@ -674,7 +671,7 @@ namespace LanriZa
 			if ((attrb & 0x10) == 0x10)
 			{
 				listViewItem.SubItems[this.columnHeaderStatus.Index].Text = "In progress...";
-				this.extractFolder(_sector, size, fullname);
+				this.extractFolder(sector, size, fullname);
 
 				listViewItem.SubItems[this.columnHeaderStatus.Index].Text = "Done";
 				return;
@@ -711,11 +708,11 @@ namespace LanriZa
 
 			byte[] data = new byte[IsoManager.BLOCK_SIZE];
 
-			for (uint i = _sector; i < _sector + blocks; i++)
+			for (uint i = sector; i < sector + blocks; i++)
 			{
 				this.readBlock(fp, i + this.global_offset, data, 1);
 				writer.Write(data, 0, (int)IsoManager.BLOCK_SIZE);
-				statusText = string.Format("{0}%", (100 * (i - _sector) / blocks));
+				statusText = string.Format("{0}%", (100 * (i - sector) / blocks));
 				if (statusText != listViewItem.SubItems[this.columnHeaderStatus.Index].Text)
 				{
 					listViewItem.SubItems[this.columnHeaderStatus.Index].Text = statusText;
@@ -725,7 +722,7 @@ namespace LanriZa
 
 			if (extrasize != 0)
 			{
-				this.readBlock(fp, _sector + this.global_offset + blocks, data, 1);
+				this.readBlock(fp, sector + this.global_offset + blocks, data, 1);
 				writer.Write(data, 0, (int)extrasize);
 			}
 
@@ -736,7 +733,6 @@ namespace LanriZa
 
 		private void extractFile(uint sector, uint size, String fullname)
 		{
-			String filename = IsoManager.ExtractFilename(fullname);
 			uint blocks = size / IsoManager.BLOCK_SIZE;
 			uint extrasize = size - blocks * IsoManager.BLOCK_SIZE;
 
@@ -916,7 +912,7 @@ namespace LanriZa
 				}
 
 				string tagstr = e.Node.Tag.ToString();
-				uint _sector = Convert.ToUInt32(tagstr.Substring(0, tagstr.IndexOf('|')));
+				uint sector = Convert.ToUInt32(tagstr.Substring(0, tagstr.IndexOf('|')));
 				uint size = Convert.ToUInt32(tagstr.Substring(tagstr.IndexOf('|') + 1));
 				if (size < IsoManager.BLOCK_SIZE)
 					size = IsoManager.BLOCK_SIZE;
@@ -925,7 +921,7 @@ namespace LanriZa
 
 				this.listView.BeginUpdate();
 				this.listView.Items.Clear();
-				this.readBlock(fp, _sector + this.global_offset, data, (int)(size / IsoManager.BLOCK_SIZE));
+				this.readBlock(fp, sector + this.global_offset, data, (int)(size / IsoManager.BLOCK_SIZE));
 				this.Parse(data, 0, fp, this.dirprefix, e.Node, true, false);
 				this.listView.EndUpdate();
 
@@ -1155,7 +1151,7 @@ namespace LanriZa
 		{
 			if (this.openFileDialogReplace.ShowDialog() == DialogResult.OK)
 			{
-				uint _sector = Convert.ToUInt32(this.listView.SelectedItems[0].SubItems[this.columnHeaderSector.Index].Text);
+				uint sector = Convert.ToUInt32(this.listView.SelectedItems[0].SubItems[this.columnHeaderSector.Index].Text);
 				uint size = Convert.ToUInt32(this.listView.SelectedItems[0].SubItems[this.columnHeaderSize.Index].Text);
 				FileInfo fi = new FileInfo(this.openFileDialogReplace.FileName);
 
@@ -1166,7 +1162,7 @@ namespace LanriZa
 				}
 				else
 				{
-					this.writeFile(_sector, size, this.openFileDialogReplace.FileName, this.listView.SelectedItems[0]);
+					this.writeFile(sector, size, this.openFileDialogReplace.FileName, this.listView.SelectedItems[0]);
 				}
 			}
 		}
