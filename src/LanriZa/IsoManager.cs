@@ -430,7 +430,7 @@ namespace LanriZa
 
 			this.readBlock(fp, 32, data, 1);
 
-			if (this.ReadByte(data).Substring(0, 20) == "MICROSOFT*XBOX*MEDIA")
+			if (this.BytesToString(data).Substring(0, 20) == "MICROSOFT*XBOX*MEDIA")
 			{
 				/* PC format */
 				this.rootsector = this.getint(data, 20);
@@ -443,7 +443,7 @@ namespace LanriZa
 			{
 				this.global_offset = IsoManager.XDVDFS_SECTOR_XBOX360;
 				this.readBlock(fp, this.global_offset + 32, data, 1);
-				if (this.ReadByte(data).Substring(0, 20) == "MICROSOFT*XBOX*MEDIA")
+				if (this.BytesToString(data).Substring(0, 20) == "MICROSOFT*XBOX*MEDIA")
 				{
 					/* Xbox 360 format */
 					this.rootsector = this.getint(data, 20);
@@ -455,7 +455,7 @@ namespace LanriZa
 				{
 					this.global_offset = IsoManager.XDVDFS_SECTOR_XBOX1;
 					this.readBlock(fp, this.global_offset + 32, data, 1);
-					if (this.ReadByte(data).Substring(0, 20) == "MICROSOFT*XBOX*MEDIA")
+					if (this.BytesToString(data).Substring(0, 20) == "MICROSOFT*XBOX*MEDIA")
 					{
 						/* Xbox 1 format */
 						this.rootsector = this.getint(data, 20);
@@ -503,7 +503,7 @@ namespace LanriZa
 			this.treeView.EndUpdate();
 		}
 
-		private string ReadByte(byte[] data)
+		private string BytesToString(byte[] data)
 		{
 			StringBuilder str = new StringBuilder();
 
