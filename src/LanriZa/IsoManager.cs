@@ -827,21 +827,22 @@ namespace LanriZa
 			uint sector = this.getint(data, offset + 4);
 			uint size = this.getint(data, offset + 8);
 			uint attrb = data[offset + 12];
+			String name = this.printentry(data, offset, folder);
 
 			if (sector == 0xffffffff) MessageBox.Show("Error.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1); 
 
 			if (offset_w1 > 0) this.extractFolderFiles(data, offset_w1 * 4, fp, folder);
 
 			// Then - Folder or file, unless its name leads out of the folder
-			if (!IsoManager.IsEntryName(this.printentry(data, offset, folder)))
+			if (!IsoManager.IsEntryName(name))
 				MessageBox.Show("Error.", "Warning", MessageBoxButtons.OK, MessageBoxIcon.Warning, MessageBoxDefaultButton.Button1);
 			else if ((attrb & 0x10) == 0x10)
 			{
-				this.extractFolder(sector, size, folder + "\\" + this.printentry(data, offset, folder));
+				this.extractFolder(sector, size, folder + "\\" + name);
 			}
 			else
 			{
-				this.extractFile(sector, size, folder + "\\" + this.printentry(data, offset, folder));
+				this.extractFile(sector, size, folder + "\\" + name);
 			}
 
 			if (offset_w2 > 0) this.extractFolderFiles(data, offset_w2 * 4, fp, folder);
